@@ -95,15 +95,16 @@ namespace BazaarIsMyHaven
                 return;
             }
             CharacterBody body = activator.GetComponent<CharacterBody>();
-            Dictionary<PickupIndex, int> reward = new Dictionary<PickupIndex, int>();
             PlayerCharacterMasterController player = body.master.playerCharacterMasterController;
+            Xoroshiro128Plus rng = Run.instance.treasureRng;
+            Dictionary<PickupIndex, int> reward = new Dictionary<PickupIndex, int>();
             if (!CanGetReward(player))
             {
                 Chat.AddMessage("The altar has nothing more for you this visit.");
                 return;
             }
             if (!self.CanBeAffordedByInteractor(activator)) return;
-            reward.Add(Run.instance.treasureRng.NextElementUniform(Run.instance.availableBossDropList), 1);
+            reward.Add(rng.NextElementUniform(Run.instance.availableBossDropList), 1);
             Helper.PayCost(self, activator);
             Main.instance.GetPlayerStruct(player).RewardCount++;
             Helper.GivePickups(body, reward, self.transform.position + Vector3.up * 3f, false);
