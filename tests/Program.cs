@@ -9,6 +9,16 @@ public static class Program
         if (args.Length == 0) return 0;
         LogOutput.Echo = true;
         Game.Start(typeof(BazaarIsMyHaven.Main), typeof(EvmeTec.VoidDonation));
+        if (args[0] == "no-quality")
+        {
+            Game.Setting<float>("Zalvalor.SeparateVoidDonation", "Rewards", "QualityChancePercent").Value = 100f;
+            Game.Give(Game.A, "Knurl", 3);
+            Game.Give(Game.A, "BleedOnHitVoid", 2);
+            Game.EnterBazaar();
+            Host.Interact(Game.A, Game.YellowAltar);
+            Host.Interact(Game.A, Game.VoidAltar);
+            foreach (string line in RoR2.Chat.log) Console.WriteLine(line);
+        }
         return 0;
     }
 }

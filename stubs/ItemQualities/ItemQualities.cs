@@ -99,10 +99,11 @@ namespace ItemQualities.ContentManagement
     {
         public static event LoadContentAsyncDelegate LoadContentAsync;
 
-        /// <summary>Runs every handler, then adds the quality copies they made to the game's items.</summary>
+        /// <summary>Makes the game's own items' groups, runs every handler, then adds the quality copies to the game's items.</summary>
         internal static IEnumerator Load()
         {
             var args = new QualityContentLoadArgs();
+            foreach (ItemDef item in RoR2Application.baseItems) if (!item.ContainsTag(ItemTag.Scrap)) args.CreateItemQualityGroup(item);
             if (LoadContentAsync != null)
                 foreach (LoadContentAsyncDelegate handler in LoadContentAsync.GetInvocationList()) yield return handler(args);
             foreach (ItemDef variant in args.made) ContentAddition.AddItemDef(variant);
