@@ -14,10 +14,7 @@ using UnityEngine.Networking;
 
 namespace HG
 {
-    public static class ArrayUtils
-    {
-        public static T GetSafe<T>(T[] array, int index) => index >= 0 && index < array.Length ? array[index] : default;
-    }
+    public static class ArrayUtils { }
 }
 
 namespace EntityStates
@@ -172,7 +169,7 @@ namespace RoR2
     {
         public PickupIndex pickupIndex;
         public ItemIndex itemIndex = ItemIndex.None;
-        public string internalName, nameToken;
+        public string internalName;
     }
 
     /// <summary>One pickup per item, in item order.</summary>
@@ -181,7 +178,7 @@ namespace RoR2
         public static PickupDef GetPickupDef(PickupIndex pickup)
         {
             ItemDef item = ItemCatalog.GetItemDef((ItemIndex)pickup.value);
-            return item == null ? null : new PickupDef { pickupIndex = pickup, itemIndex = item.itemIndex, internalName = "ItemIndex." + item.name, nameToken = item.nameToken };
+            return item == null ? null : new PickupDef { pickupIndex = pickup, itemIndex = item.itemIndex, internalName = "ItemIndex." + item.name };
         }
         public static PickupIndex FindPickupIndex(ItemIndex item) => ItemCatalog.GetItemDef(item) == null ? PickupIndex.none : new PickupIndex((int)item);
         public static PickupIndex FindScrapIndexForItemTier(ItemTier tier)
@@ -221,8 +218,6 @@ namespace RoR2
     {
         private readonly System.Random random;
         public Xoroshiro128Plus(ulong seed) { random = new System.Random((int)seed); }
-        public float nextNormalizedFloat => (float)random.NextDouble();
-        public int RangeInt(int min, int max) => random.Next(min, max);
         public T NextElementUniform<T>(IList<T> list) => list[random.Next(list.Count)];
     }
 
@@ -324,7 +319,6 @@ namespace RoR2
         }
         public void GiveItemPermanent(ItemDef item, int count) => GiveItemPermanent(item.itemIndex, count);
         public void GiveItem(ItemIndex index, int count = 1) => GiveItemPermanent(index, count);
-        public void GiveItem(ItemDef item, int count = 1) => GiveItemPermanent(item.itemIndex, count);
         public void RemoveItemPermanent(ItemIndex index, int count)
         {
             if (!permanent.TryGetValue(index, out int had) || count <= 0) return;
@@ -353,7 +347,7 @@ namespace RoR2
 
     public class BuffDef : ScriptableObject
     {
-        public bool canStack, isHidden, isDebuff;
+        public bool canStack, isHidden;
         public BuffIndex buffIndex = BuffIndex.None;
     }
 
@@ -374,7 +368,7 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef Slow50 = Make("bdSlow50"), Slow80 = Make("bdSlow80");
-            private static BuffDef Make(string name) { BuffDef def = ScriptableObject.CreateInstance<BuffDef>(); def.name = name; def.isDebuff = true; return def; }
+            private static BuffDef Make(string name) { BuffDef def = ScriptableObject.CreateInstance<BuffDef>(); def.name = name; return def; }
         }
     }
 
@@ -383,14 +377,8 @@ namespace RoR2
     public class CharacterMotor : MonoBehaviour
     {
         public bool isGrounded = true;
-        public event Action onHitGround;
         /// <summary>Lands or leaves the ground.</summary>
-        public void SetGrounded(bool grounded)
-        {
-            bool landed = grounded && !isGrounded;
-            isGrounded = grounded;
-            if (landed) onHitGround?.Invoke();
-        }
+        public void SetGrounded(bool grounded) => isGrounded = grounded;
     }
 
     public class CharacterBody : NetworkBehaviour
@@ -434,7 +422,6 @@ namespace RoR2
             statsDirty = true;
         }
         public void AddBuff(BuffDef buff) => SetBuffCount(buff.buffIndex, GetBuffCount(buff) + 1);
-        public void RemoveBuff(BuffDef buff) => SetBuffCount(buff.buffIndex, GetBuffCount(buff) - 1);
         public void AddTimedBuff(BuffDef buff, float duration)
         {
             AddBuff(buff);
@@ -461,7 +448,7 @@ namespace RoR2
 
     public class DamageInfo
     {
-        public GameObject attacker, inflictor;
+        public GameObject attacker;
         public float damage, procCoefficient = 1f;
         public bool crit, rejected;
         public Vector3 position;
@@ -472,12 +459,11 @@ namespace RoR2
     {
         public DamageInfo damageInfo;
         public CharacterBody attackerBody, victimBody;
-        public CharacterMaster attackerMaster, victimMaster;
+        public CharacterMaster victimMaster;
         public DamageReport(DamageInfo info, HealthComponent victim)
         {
             damageInfo = info;
             attackerBody = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
             victimBody = victim.body;
             victimMaster = victimBody ? victimBody.master : null;
         }
@@ -492,14 +478,12 @@ namespace RoR2
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0;
         public float combinedHealthFraction => health / fullHealth;
-        public event Action<DamageInfo> onTakeDamage;
 
         public void TakeDamage(DamageInfo damageInfo)
         {
             if (Detours.Enter(MethodBase.GetCurrentMethod(), this, damageInfo)) return;
             if (!alive || damageInfo.rejected) return;
             health -= damageInfo.damage;
-            onTakeDamage?.Invoke(damageInfo);
             GlobalEventManager.RaiseDamage(new DamageReport(damageInfo, this));
             if (!alive) GlobalEventManager.RaiseDeath(new DamageReport(damageInfo, this));
         }
@@ -800,9 +784,8 @@ namespace RoR2
     /// <summary>One per scene; each stage start is announced.</summary>
     public class Stage : MonoBehaviour
     {
-        public static Stage instance;
         public static event Action<Stage> onStageStartGlobal;
-        private void Start() { instance = this; onStageStartGlobal?.Invoke(this); }
+        private void Start() => onStageStartGlobal?.Invoke(this);
         internal static void Reset() => onStageStartGlobal = null;
     }
 

@@ -22,11 +22,6 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject gameObject) return (T)(Object)EngineLoop.Clone(gameObject, null, false);
-            return (T)((Object)original).MemberwiseClone();
-        }
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
             GameObject copy = EngineLoop.Clone(original, null, false);
@@ -79,8 +74,6 @@ namespace UnityEngine
         }
         /// <summary>An asset that is not in the scene: it runs nothing until instantiated.</summary>
         public static GameObject CreatePrefab(string name) => new GameObject(name, true);
-        public bool activeSelf => active;
-        public void SetActive(bool value) => active = value;
         public GameObject gameObject => this;
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
@@ -90,13 +83,6 @@ namespace UnityEngine
             foreach (Component component in components)
                 if (type.IsInstanceOfType(component) && component) return component;
             return null;
-        }
-        public T[] GetComponentsInChildren<T>()
-        {
-            var found = new List<T>();
-            foreach (Component component in components) if (component is T match && component) found.Add(match);
-            foreach (Transform child in transform.children) found.AddRange(child.gameObject.GetComponentsInChildren<T>());
-            return found.ToArray();
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -120,7 +106,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     }
 
     public class Behaviour : Component { public bool enabled = true; }
@@ -135,7 +120,6 @@ namespace UnityEngine
             coroutines.Add(coroutine);
             return coroutine;
         }
-        public void StopAllCoroutines() => coroutines.Clear();
     }
 
     public sealed class Coroutine
@@ -158,8 +142,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Transform parent { get; private set; }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public Vector3 TransformPoint(Vector3 local) => position + rotation * Vector3.Scale(local, localScale);
@@ -196,18 +178,12 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 normal)
         {
             float square = Dot(normal, normal);
             return square < 1e-12f ? vector : vector - normal * (Dot(vector, normal) / square);
         }
         public override string ToString() => "(" + x.ToString("F2") + ", " + y.ToString("F2") + ", " + z.ToString("F2") + ")";
-        public static Vector3 Parse(string text)
-        {
-            string[] parts = text.Trim('(', ')', ' ').Split(',');
-            return new Vector3(float.Parse(parts[0]), float.Parse(parts[1]), float.Parse(parts[2]));
-        }
     }
 
     public struct Quaternion
@@ -257,7 +233,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     }
 
     public static class Time
@@ -290,7 +265,7 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    public class Collider : Component { public bool isTrigger; }
+    public class Collider : Component { }
 
     /// <summary>An axis-aligned box around its object's position.</summary>
     public class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }
@@ -304,7 +279,7 @@ namespace UnityEngine
             Vector3 d = direction.normalized;
             foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
             {
-                if ((layerMask & 1 << box.gameObject.layer) == 0 || box.isTrigger && query == QueryTriggerInteraction.Ignore) continue;
+                if ((layerMask & 1 << box.gameObject.layer) == 0) continue;
                 Vector3 min = box.transform.position + box.center - box.size / 2, max = min + box.size;
                 float near = 0, far = maxDistance;
                 float[] o = { origin.x, origin.y, origin.z }, v = { d.x, d.y, d.z }, lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
@@ -545,8 +520,7 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool hasAuthority => NetworkServer.active;
-        public uint syncVarDirtyBits;
-        public void SetDirtyBit(uint bits) => syncVarDirtyBits |= bits;
+        public void SetDirtyBit(uint bits) { }
     }
 
     public static class NetworkServer

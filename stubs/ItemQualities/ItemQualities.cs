@@ -144,8 +144,5 @@ namespace ItemQualities.ContentManagement
 
 namespace ItemQualities.Utilities.Extensions
 {
-    public static class QualityTierExtensions
-    {
-        public static bool IsQuality(this QualityTier tier) => tier != QualityTier.None;
-    }
+    public static class QualityTierExtensions { }
 }
