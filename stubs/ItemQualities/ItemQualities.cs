@@ -22,6 +22,7 @@ namespace ItemQualities
             QualityCatalog.groups.Clear();
             QualityCatalog.Availability.available = false;
             QualityCatalog.Availability.pending = null;
+            QualityContentManager.Reset();
             ContentManager.loadSteps.Add(QualityContentManager.Load);
             RoR2Application.onLoad += QualityCatalog.Build;
             On.RoR2.Inventory.GetItemCountPermanent_ItemIndex += CountCopies;
@@ -98,6 +99,7 @@ namespace ItemQualities.ContentManagement
     public static class QualityContentManager
     {
         public static event LoadContentAsyncDelegate LoadContentAsync;
+        internal static void Reset() => LoadContentAsync = null;
 
         /// <summary>Makes the game's own items' groups, runs every handler, then adds the quality copies to the game's items.</summary>
         internal static IEnumerator Load()
