@@ -520,7 +520,9 @@ namespace UnityEngine.Networking
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool hasAuthority => NetworkServer.active;
-        public void SetDirtyBit(uint bits) { }
+        /// <summary>State bits changed since the last send.</summary>
+        public uint syncVarDirtyBits;
+        public void SetDirtyBit(uint bits) => syncVarDirtyBits |= bits;
     }
 
     public static class NetworkServer
