@@ -34,6 +34,17 @@ public static class Game
         Host.Seconds(1.5f);
     }
 
+    /// <summary>A fresh game in which player A donates once at each altar of the first Bazaar visit.</summary>
+    public static void DonateAtBothAltars()
+    {
+        Start();
+        Give(A, "BleedOnHitVoid", 10);
+        Give(A, "Knurl", 10);
+        EnterBazaar();
+        Host.Interact(A, VoidAltar);
+        Host.Interact(A, YellowAltar);
+    }
+
     public static GameObject Altar(string token) =>
         UnityEngine.Object.FindObjectsOfType<PurchaseInteraction>().FirstOrDefault(p => p.displayNameToken.Contains(token))?.gameObject;
     public static GameObject VoidAltar => Altar("Void Donation Altar");

@@ -36,7 +36,7 @@ public class RunTests
     [Fact]
     public void SavedRunRestoresPrices()
     {
-        DonateAtBothAltars();
+        Game.DonateAtBothAltars();
         ProperSave.SaveFile file = Host.SaveRun();
         Host.LoadRun(file);
         Game.EnterBazaar();
@@ -53,7 +53,7 @@ public class RunTests
     [Fact]
     public void ResetsClearLaddersAndVisits()
     {
-        DonateAtBothAltars();
+        Game.DonateAtBothAltars();
         Host.LoadScene("overlay", LoadSceneMode.Additive);
         Assert.Equal(Interactability.Disabled, Host.Interact(Game.A, Game.VoidAltar));
         Game.EnterBazaar();
@@ -65,16 +65,6 @@ public class RunTests
         file.Load();
         Host.StartRun();
         Assert.Equal(new[] { 0, 0 }, Keys.Select(Saved));
-    }
-
-    private static void DonateAtBothAltars()
-    {
-        Game.Start();
-        Game.Give(Game.A, "BleedOnHitVoid", 10);
-        Game.Give(Game.A, "Knurl", 10);
-        Game.EnterBazaar();
-        Host.Interact(Game.A, Game.VoidAltar);
-        Host.Interact(Game.A, Game.YellowAltar);
     }
 
     private static int Saved(string key) => ((Dictionary<string, int>)Host.SaveRun().ModdedData[key]).GetValueOrDefault(VoidDonation.Key(Game.A));

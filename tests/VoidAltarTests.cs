@@ -95,12 +95,7 @@ public class VoidAltarTests
     [Fact]
     public void EachPlayerSeesOwnPrices()
     {
-        Game.Start();
-        Game.Give(Game.A, "ScrapWhiteSuppressed", 2);
-        Game.Give(Game.A, "Knurl", 3);
-        Game.EnterBazaar();
-        Host.Interact(Game.A, Game.VoidAltar);
-        Host.Interact(Game.A, Game.YellowAltar);
+        Game.DonateAtBothAltars();
         Host.Seconds(1);
         foreach ((PlayerCharacterMasterController player, int voidCost, int yellowCost) in new[] { (Game.A, 4, 5), (Game.B, 2, 3) })
         {
