@@ -14,6 +14,8 @@ using UnityEngine.SceneManagement;
 
 public static class Host
 {
+    private static string configRoot;
+
     /// <summary>A fresh game as the server: its content, then the plugins in dependency order, then the content load.</summary>
     public static void LoadPlugins(params Type[] plugins)
     {
@@ -37,7 +39,10 @@ public static class Host
         Chat.log.Clear();
         LogOutput.Lines.Clear();
         NetworkModCompatibilityHelper.networkModList = new string[0];
-        BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "BepInEx-" + Guid.NewGuid().ToString("N"), "config");
+        // Each game gets its own config folder; the previous game's is removed.
+        if (configRoot != null && Directory.Exists(configRoot)) Directory.Delete(configRoot, true);
+        configRoot = Path.Combine(Path.GetTempPath(), "BepInEx-" + Guid.NewGuid().ToString("N"));
+        BepInEx.Paths.ConfigPath = Path.Combine(configRoot, "config");
         Util.rng = new System.Random(1);
         NetworkServer.active = true;
         RoR2Application.CreateGameContent();
