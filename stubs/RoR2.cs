@@ -425,7 +425,9 @@ namespace RoR2
         public void AddTimedBuff(BuffDef buff, float duration)
         {
             AddBuff(buff);
-            timedBuffs.Add((buff.buffIndex, Time.fixedTime + duration));
+            float until = Time.fixedTime + duration;
+            if (!buff.canStack) { until = Math.Max(until, Time.fixedTime + GetBuffTimeLeft(buff)); timedBuffs.RemoveAll(t => t.buff == buff.buffIndex); }
+            timedBuffs.Add((buff.buffIndex, until));
         }
         /// <summary>Seconds left on the longest timed copy of a buff.</summary>
         public float GetBuffTimeLeft(BuffDef buff) => timedBuffs.Where(t => t.buff == buff.buffIndex).Select(t => t.until - Time.fixedTime).DefaultIfEmpty(0f).Max();

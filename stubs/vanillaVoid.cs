@@ -99,7 +99,15 @@ namespace vanillaVoid.Items
     public class CryoCanister : ItemBase { public override string ItemName => "Cryo Canister"; protected override ItemTier Tier => ItemTier.VoidTier1; }
     public class CorrosiveCore : ItemBase { public override string ItemName => "Corrosive Core"; }
     public class CrystalLotus : ItemBase { public override string ItemName => "Crystal Lotus"; }
-    public class VoidFin : ItemBase { public override string ItemName => "Void Fin"; }
+    /// <summary>Gives a player's body the fin's kick (ClutchNetBehavior).</summary>
+    public class VoidFin : ItemBase
+    {
+        public override string ItemName => "Void Fin";
+        public override void Hooks() => CharacterBody.onBodyStartGlobal += body =>
+        {
+            if (body.isPlayerControlled && !body.GetComponent<Misc.ClutchNetBehavior>()) body.gameObject.AddComponent<Misc.ClutchNetBehavior>();
+        };
+    }
     public class ConsumedClockworkMechanism : ItemBase { public override string ItemName => "Clockwork Mechanism (Broken)"; protected override ItemTier Tier => ItemTier.NoTier; }
 
     /// <summary>Breaks into its consumed form when the holder falls below a quarter health; mended at the next stage.</summary>

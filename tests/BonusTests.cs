@@ -132,7 +132,7 @@ public class BonusTests
         Assert.Equal(7 + 1 + 3 + 1, Deliver(Battery(), 0.51));
     }
 
-    // Crits slow the target for 2 + Power s, 12 at most.
+    // Crits slow the target for 2 + Power s, 12 at most; a later crit keeps the slow until its own end.
     [Fact]
     public void CorrosiveCoreCritsSlow()
     {
@@ -144,6 +144,8 @@ public class BonusTests
         Game.Give(Game.A, "CorrosiveCoreLegendary", 2);
         Host.Hit(player, monster, 1, 1, true);
         Assert.Equal(12, monster.GetBuffTimeLeft(Slow), 3);
+        Host.Seconds(7);
+        Assert.True(monster.HasBuff(Slow));
     }
 
     // Arena slow pulses every 15 s; holdout charge x(1 + min(2, 0.2 x Power inside)).
@@ -209,7 +211,7 @@ public class BonusTests
     {
         var (player, monster) = Setup("VoidFinEpic");
         var other = Host.AddMonster(new Vector3(0, 0, 5), 1000);
-        var clutch = player.gameObject.AddComponent<vanillaVoid.Misc.ClutchNetBehavior>();
+        var clutch = player.GetComponent<vanillaVoid.Misc.ClutchNetBehavior>();
         clutch.ServerClutchEffects(monster, false);
         Game.Give(Game.A, "VoidFinLegendary", 2);
         clutch.ServerClutchEffects(other, true);

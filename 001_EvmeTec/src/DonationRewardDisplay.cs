@@ -6,7 +6,7 @@ using UnityEngine;
 namespace EvmeTec
 {
     /// <summary>
-    /// Shows each player the reward the altar would give them next. The preview function returns
+    /// Shows each player one reward the altar can give them (a donation draws its reward afresh). The preview function returns
     /// null for a player who may not donate, and that player is shown nothing.
     /// </summary>
     public sealed class DonationRewardDisplay : MonoBehaviour
