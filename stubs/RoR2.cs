@@ -299,8 +299,10 @@ namespace RoR2
         public int GetItemCountPermanent(ItemIndex index)
         {
             if (Detours.Enter(MethodBase.GetCurrentMethod(), this, index)) return (int)Detours.Result;
-            return permanent.TryGetValue(index, out int count) ? count : 0;
+            return OwnStack(index);
         }
+        /// <summary>The item's own permanent stack, which no mod's hook raises.</summary>
+        internal int OwnStack(ItemIndex index) => permanent.TryGetValue(index, out int count) ? count : 0;
         public int GetItemCountPermanent(ItemDef item) => item ? GetItemCountPermanent(item.itemIndex) : 0;
         /// <summary>Permanent and temporary copies together, while the item is not disabled.</summary>
         public int GetItemCountEffective(ItemIndex index)
@@ -549,13 +551,13 @@ namespace RoR2
         {
             if (!TakesItems) return true;
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
-            return body && body.inventory && Owned(body.inventory, ItemIndex.None).Sum(i => body.inventory.GetItemCountPermanent(i)) >= cost;
+            return body && body.inventory && Owned(body.inventory, ItemIndex.None).Sum(i => body.inventory.OwnStack(i)) >= cost;
         }
 
         private IEnumerable<ItemIndex> Owned(Inventory inventory, ItemIndex avoided) => ItemCatalog.allItems.Where(i =>
         {
             ItemDef def = ItemCatalog.GetItemDef(i);
-            return def.tier == itemTier && def.canRemove && i != avoided && inventory.GetItemCountPermanent(i) > 0;
+            return def.tier == itemTier && def.canRemove && i != avoided && inventory.OwnStack(i) > 0;
         });
 
         /// <summary>The older call: its context holds only these five values.</summary>

@@ -73,6 +73,21 @@ public class BonusTests
         Assert.Equal(1000 - 3 - 120, Health(monster), 3);
     }
 
+    // Plain and quality consumed vials count once each: 10 give a 10% chance at Power 1.
+    [Fact]
+    public void EnhancementVialsCountEachConsumedItemOnce()
+    {
+        var (player, monster) = Setup("EnhancementVialsUncommon");
+        Game.Give(Game.A, "EmptyVials", 5);
+        Game.Give(Game.A, "EmptyVialsRare", 5);
+        Util.rng = new FixedRoll(0.101);
+        Host.Hit(player, monster, 1);
+        Host.Seconds(0.6f);
+        Util.rng = new FixedRoll(0.099);
+        Host.Hit(player, monster, 1);
+        Assert.Equal(1000 - 2 - 30, Health(monster), 3);
+    }
+
     // Rockets have 15% x Power chance to deal x(2 + 0.25 Power) as the 1.5x clone.
     [Fact]
     public void ExtraterrestrialExhaustEnlargesRockets()

@@ -48,6 +48,19 @@ public class YellowAltarTests
         Assert.Equal(1, Yellow(Game.B));
     }
 
+    /// <summary>A3, A8: a quality copy counts and pays once, as itself.</summary>
+    [Fact]
+    public void YellowAltarCountsQualityCopiesOnce()
+    {
+        Game.Start();
+        Game.EnterBazaar();
+        Game.Give(Game.A, "KnurlUncommon", 2);
+        Assert.Equal(Interactability.ConditionsNotMet, Host.Interact(Game.A, Game.YellowAltar));
+        Game.Give(Game.A, "BeetleGland", 1);
+        Host.Interact(Game.A, Game.YellowAltar);
+        Assert.Equal(1, Yellow(Game.A));
+    }
+
     /// <summary>A8: the yellow price leaves the inventory only while the plugin's payment fix is in place.</summary>
     [Fact]
     public void YellowPaymentTakesItemsThroughFullPaymentContext()

@@ -249,7 +249,8 @@ public sealed class Plugin : BaseUnityPlugin
     static int ConsumedCount(Inventory inventory)
     {
         int count = 0;
-        foreach (var index in inventory.itemAcquisitionOrder)
+        // Each base item once: its count already holds its quality copies.
+        foreach (var index in inventory.itemAcquisitionOrder.Select(i => QualityCatalog.GetItemIndexOfQuality(i, QualityTier.None)).Distinct())
         {
             var def = ItemCatalog.GetItemDef(index);
             if (def && def.isConsumed) count += inventory.GetItemCountEffective(index);
