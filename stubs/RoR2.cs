@@ -272,7 +272,6 @@ namespace RoR2
         public Inventory inventory;
         public PlayerCharacterMasterController playerCharacterMasterController;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public bool isBoss;
         internal CharacterBody body;
         public CharacterBody GetBody() => body;
         private void Awake() { inventory = GetComponent<Inventory>(); playerCharacterMasterController = GetComponent<PlayerCharacterMasterController>(); }
@@ -472,7 +471,6 @@ namespace RoR2
             victimMaster = victimBody ? victimBody.master : null;
         }
         /// <summary>True when the victim's master belongs to the stage's boss group.</summary>
-        public bool isVictimBoss => victimMaster && victimMaster.isBoss;
         public bool victimIsElite => victimBody && victimBody.isElite;
     }
 

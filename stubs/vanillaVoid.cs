@@ -283,7 +283,7 @@ namespace vanillaVoid.Items
         }
     }
 
-    /// <summary>Kills of elites and of the stage's bosses set off delayed executions around the victim.</summary>
+    /// <summary>Kills of elites set off delayed executions around the victim.</summary>
     public class ExeBlade : ItemBase
     {
         public override string ItemName => "Executioner's Blade";
@@ -292,7 +292,7 @@ namespace vanillaVoid.Items
         {
             if (Detours.Enter(MethodBase.GetCurrentMethod(), this, report)) return;
             if (!report.attackerBody || GetCount(report.attackerBody) <= 0) return;
-            if (!report.victimIsElite && !report.isVictimBoss) return;
+            if (!report.victimIsElite) return;
             SwordToken token = report.attackerBody.GetComponent<SwordToken>() ?? report.attackerBody.gameObject.AddComponent<SwordToken>();
             token.StartCoroutine(token.ExeBladeDelayedExecutions(report.victimBody.corePosition));
         }

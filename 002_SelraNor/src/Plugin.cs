@@ -373,12 +373,12 @@ public sealed class Plugin : BaseUnityPlugin
         hooks.Add(new ILHook(adze, il =>
         {
             var c = new ILCursor(il);
-            // The code after isVictimBoss branches on its value, so the extra condition has to be
+            // The code after victimIsElite branches on its value, so the extra condition has to be
             // inserted right after that getter returns.
-            if (!c.TryGotoNext(MoveType.After, x => x.MatchCallOrCallvirt(typeof(RoR2.DamageReport).GetProperty("isVictimBoss").GetGetMethod())))
+            if (!c.TryGotoNext(MoveType.After, x => x.MatchCallOrCallvirt(typeof(RoR2.DamageReport).GetProperty("victimIsElite").GetGetMethod())))
                 throw new System.Exception("Blade elite condition not found");
             c.Emit(OpCodes.Ldarg_1);
-            // The boolean is the isVictimBoss result left on the stack, paired with the
+            // The boolean is the victimIsElite result left on the stack, paired with the
             // DamageReport from argument 1. The blade condition also passes for boss victims whose
             // attacker holds any ExeBlade quality.
             c.EmitDelegate<System.Func<bool, RoR2.DamageReport, bool>>((elite, r)
