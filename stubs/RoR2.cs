@@ -462,15 +462,12 @@ namespace RoR2
     {
         public DamageInfo damageInfo;
         public CharacterBody attackerBody, victimBody;
-        public CharacterMaster victimMaster;
         public DamageReport(DamageInfo info, HealthComponent victim)
         {
             damageInfo = info;
             attackerBody = info.attacker ? info.attacker.GetComponent<CharacterBody>() : null;
             victimBody = victim.body;
-            victimMaster = victimBody ? victimBody.master : null;
         }
-        /// <summary>True when the victim's master belongs to the stage's boss group.</summary>
         public bool victimIsElite => victimBody && victimBody.isElite;
     }
 
