@@ -105,7 +105,6 @@ public sealed class Plugin : BaseUnityPlugin
 
     System.Collections.IEnumerator LoadContent(QualityContentLoadArgs args)
     {
-        var vanillaAssembly = typeof(vanillaVoid.Items.ItemBase).Assembly;
         var plugin = Chainloader.PluginInfos["com.Zenithrium.vanillaVoid"].Instance;
         var itemList = (System.Collections.IEnumerable)plugin.GetType().GetField("Items", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(plugin);
         foreach (vanillaVoid.Items.ItemBase item in itemList)
@@ -366,11 +365,11 @@ public sealed class Plugin : BaseUnityPlugin
 
     void InstallSpecificHooks()
     {
-        var assemblyThunderstore = typeof(vanillaVoid.Items.ItemBase).Assembly;
+        var vanillaAssembly = typeof(vanillaVoid.Items.ItemBase).Assembly;
 
-        var adzeType = assemblyThunderstore.GetType("vanillaVoid.Items.ExeBlade");
-        var adze = adzeType.GetMethod("ExeBladeExtraDeath", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        hooks.Add(new ILHook(adze, il =>
+        var bladeType = vanillaAssembly.GetType("vanillaVoid.Items.ExeBlade");
+        var blade = bladeType.GetMethod("ExeBladeExtraDeath", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        hooks.Add(new ILHook(blade, il =>
         {
             var c = new ILCursor(il);
             // The code after victimIsElite branches on its value, so the extra condition has to be
@@ -385,7 +384,7 @@ public sealed class Plugin : BaseUnityPlugin
                 => elite || (r.victimBody && r.victimBody.isBoss && Power(r.attackerBody, "ExeBlade") > 0));
         }));
 
-        var clutch = assemblyThunderstore.GetType("vanillaVoid.Misc.ClutchNetBehavior").GetMethod("ServerClutchEffects", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var clutch = vanillaAssembly.GetType("vanillaVoid.Misc.ClutchNetBehavior").GetMethod("ServerClutchEffects", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         hooks.Add(new ILHook(clutch, il =>
         {
             var c = new ILCursor(il);
@@ -405,14 +404,14 @@ public sealed class Plugin : BaseUnityPlugin
 
         // This targets a compiler-generated lambda by name, so it depends on the exact build of
         // the vanillaVoid assembly.
-        var delivery = assemblyThunderstore.GetType("vanillaVoid.Items.VoidShell").GetMethod("<OverrideBatteryChargedEnter>b__51_2", BindingFlags.Instance | BindingFlags.NonPublic);
+        var delivery = vanillaAssembly.GetType("vanillaVoid.Items.VoidShell").GetMethod("<OverrideBatteryChargedEnter>b__51_2", BindingFlags.Instance | BindingFlags.NonPublic);
         hooks.Add(new Hook(delivery, new ReplaceDelivery((orig, self, original, state) =>
         {
             var result = orig(self, original, state);
             BonusDelivery(state);
             return result;
         })));
-        var exeBurstType = assemblyThunderstore.GetType("vanillaVoid.Items.SwordToken");
+        var exeBurstType = vanillaAssembly.GetType("vanillaVoid.Items.SwordToken");
         foreach (var nested in exeBurstType.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic))
         {
             var next = nested.GetMethod("MoveNext", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
