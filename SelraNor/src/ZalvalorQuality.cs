@@ -115,17 +115,17 @@ namespace SelraNor
             hooks.Add(new Hook(predicate, (ReplacementScrappable)IsScrappable));
             foreach (string typeName in new[] { "MarkForScrap.InventoryScrapCounter", "MarkForScrap.MarkForScrapPlugin" })
                 foreach (MethodInfo method in markForScrap.Instance.GetType().Assembly.GetType(typeName).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
-                    if (method.Name != "SyncScrapCountWithInventory" && method.Name != "Interactor_PerformInteraction") { }
-                    else hooks.Add(new ILHook(method, il =>
-                    {
-                        ILCursor cursor = new ILCursor(il);
-                        while (cursor.TryGotoNext(MoveType.Before, instruction => instruction.Operand is Mono.Cecil.MethodReference reference
-                            && reference.FullName == "System.Int32 RoR2.Inventory::GetItemCountPermanent(RoR2.ItemIndex)"))
+                    if (method.Name == "SyncScrapCountWithInventory" || method.Name == "Interactor_PerformInteraction")
+                        hooks.Add(new ILHook(method, il =>
                         {
-                            cursor.Remove();
-                            cursor.EmitDelegate<Func<Inventory, ItemIndex, int>>(PhysicalCount);
-                        }
-                    }));
+                            ILCursor cursor = new ILCursor(il);
+                            while (cursor.TryGotoNext(MoveType.Before, instruction => instruction.Operand is Mono.Cecil.MethodReference reference
+                                && reference.FullName == "System.Int32 RoR2.Inventory::GetItemCountPermanent(RoR2.ItemIndex)"))
+                            {
+                                cursor.Remove();
+                                cursor.EmitDelegate<Func<Inventory, ItemIndex, int>>(PhysicalCount);
+                            }
+                        }));
         }
 
         /// <summary>
@@ -169,21 +169,21 @@ namespace SelraNor
         {
             foreach (string colour in new[] { "White", "Green", "Red" })
             {
-                string suffix = "Scrap" + colour + "Suppressed";
-                var load = Addressables.LoadAssetAsync<ItemDef>("RoR2/DLC1/ScrapVoid/" + suffix + ".asset");
+                string scrapName = "Scrap" + colour + "Suppressed";
+                var load = Addressables.LoadAssetAsync<ItemDef>("RoR2/DLC1/ScrapVoid/" + scrapName + ".asset");
                 yield return load;
-                if (load.Status != UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded || !load.Result) throw new InvalidOperationException("Could not load Void Scrap item " + suffix);
+                if (load.Status != UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationStatus.Succeeded || !load.Result) throw new InvalidOperationException("Could not load Void Scrap item " + scrapName);
                 ItemDef item = load.Result;
                 string name = "Void Scrap (" + colour + ")";
                 LanguageAPI.Add(item.nameToken, name);
                 LanguageAPI.Add(item.pickupToken, "Scrap from Void items. Accepted by the Void donation altar.");
                 LanguageAPI.Add(item.descriptionToken, "Scrap from Void items. The Void donation altar consumes scrap before useful items. Each scrap counts as one item, regardless of quality.");
-                Plugin.Groups[suffix] = args.CreateItemQualityGroup(item);
+                Plugin.Groups[scrapName] = args.CreateItemQualityGroup(item);
                 for (int tier = 0; tier < 4; tier++)
                 {
                     // Adds one pickup and description token for each of the four quality tiers of
                     // each scrap colour.
-                    string token = "ITEM_" + suffix.ToUpperInvariant() + "_" + ((QualityTier)tier).ToString().ToUpperInvariant();
+                    string token = "ITEM_" + scrapName.ToUpperInvariant() + "_" + ((QualityTier)tier).ToString().ToUpperInvariant();
                     LanguageAPI.Add(token + "_PICKUP", "{0}\nRetains the quality of the scrapped item.");
                     LanguageAPI.Add(token + "_DESC", "{0}\n<sprite name=\"Quality\"> Retains the quality of the scrapped item. Quality does not multiply its donation value or guarantee a quality reward.");
                 }
@@ -206,8 +206,8 @@ namespace SelraNor
                 .Where(type => type.Name == "ClockworkMechanism" || type.Name == "EnhancementVials" || type.Name == "EmptyVials" || type.Name == "ShatteredVials");
             foreach (Type consumer in consumers)
                 foreach (MethodInfo method in consumer.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
-                    if (method.GetMethodBody() == null || method.Name.StartsWith("Create") || method.Name.StartsWith("get_") || method.Name == "Init" || method.Name == "Hooks") { }
-                    else hooks.Add(new ILHook(method, Patch));
+                    if (method.GetMethodBody() != null && !method.Name.StartsWith("Create") && !method.Name.StartsWith("get_") && method.Name != "Init" && method.Name != "Hooks")
+                        hooks.Add(new ILHook(method, Patch));
         }
 
         /// <summary>
