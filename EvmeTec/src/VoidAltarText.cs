@@ -41,8 +41,7 @@ namespace EvmeTec
             FieldInfo signsField = typeof(PriceSigns).GetField("signs", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (PriceSigns signs in UnityEngine.Object.FindObjectsOfType<PriceSigns>())
             {
-                IEnumerable entries = (IEnumerable)signsField.GetValue(signs);
-                foreach (object entry in entries)
+                foreach (object entry in (IEnumerable)signsField.GetValue(signs))
                 {
                     Type entryType = entry.GetType();
                     if ((GameObject)entryType.GetField("terminal", BindingFlags.Public | BindingFlags.Instance).GetValue(entry) != altar)

@@ -125,24 +125,20 @@ namespace EvmeTec
 
             // Casts from 2 m above the feet down to 8 m so the saved point sits on world geometry,
             // not mid-air.
-            Vector3 rayStart = body.footPosition + Vector3.up * 2f;
-            Vector3 rayDirection = Vector3.down;
-            float rayDistance = 8f;
-            LayerIndex rayLayer = LayerIndex.world;
-            if (!Physics.Raycast(rayStart, rayDirection,
-                out RaycastHit floor, rayDistance, rayLayer.mask, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(body.footPosition + Vector3.up * 2f, Vector3.down,
+                out RaycastHit floor, 8f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 Chat.AddMessage("Stand near the floor, then press Page Down again.");
                 return;
             }
 
-            Vector3 together = Vector3.ProjectOnPlane(body.transform.right, Vector3.up).normalized;
+            Vector3 right = Vector3.ProjectOnPlane(body.transform.right, Vector3.up).normalized;
             // Falls back to world right when the body's right vector is nearly vertical and
             // projects to almost nothing.
-            if (together.sqrMagnitude < 0.5f) together = Vector3.right;
+            if (right.sqrMagnitude < 0.5f) right = Vector3.right;
             // Altars go 3.5 m each side of the floor point, 7 m apart along the player's right.
-            yellowPosition.Value = floor.point - together * 3.5f;
-            voidPosition.Value = floor.point + together * 3.5f;
+            yellowPosition.Value = floor.point - right * 3.5f;
+            voidPosition.Value = floor.point + right * 3.5f;
             customPlacement.Value = true;
             Config.Save();
             Chat.AddMessage("Both altar positions saved, 7 metres apart. Re-enter the Bazaar to apply (console: next_stage bazaar).");

@@ -19,9 +19,9 @@ namespace EvmeTec
         private readonly Hook interactionHook;
         private readonly Hook limitHook;
 
-        public YellowDonationPrices(DonationLedger counts)
+        public YellowDonationPrices(DonationLedger ledger)
         {
-            ledger = counts;
+            this.ledger = ledger;
             interactionHook = new Hook(typeof(BazaarDonate).GetMethod(
                 "PurchaseInteraction_OnInteractionBegin",
                 BindingFlags.NonPublic | BindingFlags.Instance),
